@@ -1,0 +1,43 @@
+using System;
+using ValviVik.ATR.BOL.Properties;
+using ValviVik.ATR.Data;
+using Xunit;
+
+namespace CCHandling.Tests
+{
+    public class CCScanHandlerTests : KioskTest
+    {
+        [Fact]
+        public void SwipeGivesOneStoredCardUser()
+        {
+            CCScanHandler.Global.Initialize("$");
+            var user = Swipe(Visa);
+
+            Assert.Equal("DOEJANE", user.CCName);
+            Assert.Equal("411111-1111", user.CCNumber);
+            Assert.Equal(new DateTime(2028, 12, 1), user.CCExp);
+            Assert.Equal("VISA", user.CCCardType);
+            Assert.NotEmpty(user.Token);
+            Assert.Equal(user.CCUserNo, Swipe(Visa).CCUserNo);
+            Assert.Single(CCUser.GetList("", ""));
+        }
+
+        [Fact]
+        public void PriceWithTaxAddsTheThreeRates()
+        {
+            var station = STATION.Create();
+            station.CribBin = "A1";
+            station.IssuePrice = 2.50m;
+            station.Save();
+            var trans = AtrLiteTrans.Create();
+            trans.CribBin = "A1";
+            trans.Quantity = 4;
+            decimal each, tax;
+
+            Assert.Equal(10.70m, CCScanHandler.Global.CalculatePriceWithTax(trans, out each, out tax));
+            Assert.Equal(0.70m, tax);
+            Settings.Default["TaxRate2"] = "";
+            Assert.Throws<FormatException>(() => CCScanHandler.Global.CalculatePriceWithTax(trans, out each, out tax));
+        }
+    }
+}
