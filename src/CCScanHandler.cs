@@ -186,6 +186,8 @@ namespace CCHandling
 
                 if (_resetEvent.WaitOne(10))
                 {
+                    cc = CurrentUser;
+                    batchTrans.CCUserNo = cc.CCUserNo;
                     waitEvent = new ManualResetEvent(false);
                     args = new object[] {waitEvent, null};
                     ThreadPool.QueueUserWorkItem(state =>
@@ -193,8 +195,7 @@ namespace CCHandling
                         ATRLiteManager.Global.StartIndefiniteProgressBar("Processing Credit Card Authorization");
                         var waitData = state as object[];
                         var w = waitData[0] as ManualResetEvent;
-                        // Uses CurrentUser as it was before the new swipe; the swipe handler
-                        // updates CurrentUser but this call still passes cc.
+                        // cc is the card user of the new swipe.
                         waitData[1] = PaymentAuthorizer.GetAuthorization(cc, batchTrans);
                         ATRLiteManager.Global.StopeIndefiniteProgressBar();
                         w.Set();
@@ -213,7 +214,7 @@ namespace CCHandling
                 }
             }
 
-            trans.CCUserNo = CurrentUser.CCUserNo;
+            trans.CCUserNo = cc.CCUserNo;
             trans.ApprovalStatus = (byte) authArgs.Status;
             trans.ConfirmationNumber = authArgs.ConfirmationNumber;
             trans.AuthReferenceCode = authArgs.OrderId;
@@ -330,9 +331,9 @@ namespace CCHandling
         {
             if (CardSwiped != null)
                 CardSwiped(sender, e);
-            _resetEvent.Set();
             if (!e.Handled)
                 CurrentUser = GetToken(e.Card);
+            _resetEvent.Set();
         }
 
         public Func<CCUser, string> ConfirmEmail { get; set; }

@@ -25,13 +25,7 @@ namespace CCHandling.Tests
         [Fact]
         public void PriceWithTaxAddsTheThreeRates()
         {
-            var station = STATION.Create();
-            station.CribBin = "A1";
-            station.IssuePrice = 2.50m;
-            station.Save();
-            var trans = AtrLiteTrans.Create();
-            trans.CribBin = "A1";
-            trans.Quantity = 4;
+            var trans = Item(2.50m);
             decimal each, tax;
 
             Assert.Equal(10.70m, CCScanHandler.Global.CalculatePriceWithTax(trans, out each, out tax));
