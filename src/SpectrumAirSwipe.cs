@@ -95,7 +95,16 @@ namespace CCHandling
                                 string cs1 = BitConverter.ToString(cardData, 0);
                                 string cs2 = Encoding.ASCII.GetString(cardData);
 
-                                CardInfo cardInfo = new CardInfo() { EncryptedPayload = String.Empty };
+                                // Track 1 is %B<card number>^<SURNAME/FIRST>^<YYMM>...?
+                                string[] fields = Track1.TrimStart('%', 'B').Split('^');
+                                CardInfo cardInfo = new CardInfo()
+                                {
+                                    EncryptedPayload = readP2PEdata(cardData),
+                                    BankId = fields[0].Substring(0, 6),
+                                    Last4Digits = fields[0].Substring(fields[0].Length - 4),
+                                    Name = fields[1].Replace("/", ""),
+                                    Exp = new DateTime(2000 + int.Parse(fields[2].Substring(0, 2)), int.Parse(fields[2].Substring(2, 2)), 1)
+                                };
                                 OnCardSwipe(cardInfo);
                             }
 
@@ -116,7 +125,7 @@ namespace CCHandling
 
         /// <summary>
         /// Returns as hex the bytes from index 1 up to and including the first 3 after index 0; for
-        /// 02 41 03 the result is "4103" plus a trailing "00".
+        /// 02 41 03 the result is "4103".
         /// </summary>
         private string readP2PEdata(byte[] array)
         {
@@ -133,7 +142,7 @@ namespace CCHandling
                     }
                 }
 
-                byte[] data = new byte[lengthReadTilSeparator];
+                byte[] data = new byte[lengthReadTilSeparator - 1];
                 for (int i = 1; i < lengthReadTilSeparator; i++)
                 {
                     data[i - 1] = array[i];
