@@ -8,6 +8,21 @@ namespace CCHandling.Tests
     public class CCScanHandlerTests : KioskTest
     {
         [Fact]
+        public void StartTakesTheNamedAuthorizerAndReportsWhatIsMissing()
+        {
+            CCScanHandler.Global.Initialize("$");
+            Assert.Contains("Payment Authorization Portal Required for Payment Kiosk", Log.ToString());
+            Assert.IsType<TestPaymentAuthorizer>(CCScanHandler.Global.PaymentAuthorizer);
+            Assert.DoesNotContain("Unable to initialize Card Reader", Log.ToString());
+            CCScanHandler.Global.Dispose();
+
+            Settings.Default["CardReaderComport"] = Reader + ".missing";
+            Initialize();
+            Assert.IsType<Authorizer>(CCScanHandler.Global.PaymentAuthorizer);
+            Assert.Contains("Unable to initialize Card Reader", Log.ToString());
+        }
+
+        [Fact]
         public void SwipeGivesOneStoredCardUser()
         {
             CCScanHandler.Global.Initialize("$");
