@@ -153,6 +153,7 @@ namespace CCHandling
             }, args);
             while (!waitEvent.WaitOne(10)) { Application.DoEvents(); }
             authArgs = args[1] as CCAuthArgs;
+            waitEvent.Dispose();
 
             // A Voided result is checked against the spend limit: prior batch totals for this card
             // plus this total. For example, a limit of 100 with 90 already spent and a new total
@@ -184,7 +185,9 @@ namespace CCHandling
                     Application.DoEvents();
                 }
 
-                if (_resetEvent.WaitOne(10))
+                // A swipe that leaves no card user, such as one the tokenizer gives no token for,
+                // ends the payment as a timeout does.
+                if (_resetEvent.WaitOne(10) && CurrentUser != null)
                 {
                     cc = CurrentUser;
                     batchTrans.CCUserNo = cc.CCUserNo;
@@ -206,6 +209,12 @@ namespace CCHandling
                         Application.DoEvents();
                     }
                     authArgs = args[1] as CCAuthArgs;
+                    waitEvent.Dispose();
+                    // The new card's answer is held to the same spend limit.
+                    double limit;
+                    if (authArgs.Status == CCAuthArgs.ApprovalStatus.Voided && double.TryParse(Settings.Default.MaxCCBatchSpend, out limit)
+                        && limit < (double) (CCBatchTrans.GetList("CCUserNo = {0}", "", cc.CCUserNo).Select(c => c.TotalPrice ?? 0.0M).Sum() + (batchTrans.TotalPrice ?? 0.0M)))
+                        authArgs.Status = CCAuthArgs.ApprovalStatus.Declined;
                 }
                 else
                 {

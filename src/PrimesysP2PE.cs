@@ -121,7 +121,7 @@ namespace CCHandling
 
         /// <summary>
         /// Writes token and card type into slots 4 and 5 of the shared array, then signals even
-        /// when there is no response.
+        /// when there is no response or the tokenizer call fails.
         /// </summary>
         private static void SubmitToP2PE(object state)
         {
@@ -130,16 +130,21 @@ namespace CCHandling
             var encryptedPayload = data[1] as string;
             var resetEvent = data[2] as AutoResetEvent;
             var p2pe = data[3] as P2PE;
-            var transKey = p2pe.submitP2PE(sn, encryptedPayload);
-            if (!string.IsNullOrEmpty(transKey))
+            try
             {
-                var response = p2pe.getResponse(transKey);
-                if (response != null)
+                var transKey = p2pe.submitP2PE(sn, encryptedPayload);
+                if (!string.IsNullOrEmpty(transKey))
                 {
-                    data[4] = response.Token;
-                    data[5] = response.CardType;
+                    var response = p2pe.getResponse(transKey);
+                    if (response != null)
+                    {
+                        data[4] = response.Token;
+                        data[5] = response.CardType;
+                    }
                 }
             }
+            catch (Exception)
+            {}
             resetEvent.Set();
         }
     }

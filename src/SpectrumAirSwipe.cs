@@ -34,12 +34,14 @@ namespace CCHandling
             {
                 HidDevice device = null;
                 HidDeviceLoader loader = new HidDeviceLoader();
-                // Polls with no delay until a device with product id 9488 is present, so the
-                // thread spins while none is attached.
-                while (device == null)
+                // Polls with no delay until a device with product id 9488 is present or Dispose is
+                // called, so the thread spins while none is attached.
+                while (device == null && !_disposed)
                 {
                     device = loader.GetDeviceOrDefault(null, 9488, null);
                 }
+                if (device == null)
+                    return;
                 using (HidStream hidStream = device.Open())
                 {
                     byte[] inputBuffer = new byte[device.MaxInputReportLength];
@@ -58,7 +60,7 @@ namespace CCHandling
                         if (bytesRead > 0)
                         {
                             // Drops every byte before the first 0x60 marker; if no marker arrives,
-                            // frame is empty and the indexing below throws.
+                            // frame is empty and the indexing below throws, which reopens the reader.
                             byte[] frame = inputBuffer.SkipWhile(b => b != (byte)0x60).ToArray();
 
                             // Bytes 1 and 2 are swapped before conversion, so on a little-endian
@@ -112,6 +114,8 @@ namespace CCHandling
                     }
                 }
             }
+            catch (Exception)
+            {}
             finally
             {
                 // Any exit, including an exception, starts a fresh reader thread unless Dispose

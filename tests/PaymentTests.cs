@@ -53,7 +53,7 @@ namespace CCHandling.Tests
         [Fact]
         public void VoidedPaymentOverTheBatchLimitIsDeclined()
         {
-            Initialize(Status.Voided, Status.Voided);
+            Initialize(Status.Voided, Status.Voided, Status.Declined, Status.Voided);
             var spent = CCBatchTrans.Create();
             spent.CCUserNo = Swipe(Visa).CCUserNo;
             spent.TotalPrice = 90m;
@@ -68,6 +68,17 @@ namespace CCHandling.Tests
             Assert.Single(CCBatchTrans.GetList("", ""));
             Settings.Default["MaxCCBatchSpend"] = "110";
             Assert.Equal(Status.Voided, ATRLiteManager.Global.AuthorizePayment(new[] { Item(3.75m) }).Status);
+            Assert.Equal(2, CCBatchTrans.GetList("", "").Count);
+
+            // The card swiped after a decline is held to the limit too.
+            var declines = 0;
+            CCScanHandler.Global.UserInteractionRequest = (text, caption, buttons, modal) =>
+            {
+                if (caption == "Card Declined" && declines++ == 0)
+                    File.AppendAllText(Reader, Visa + "\n");
+                return declines > 1 ? DialogResult.Cancel : DialogResult.OK;
+            };
+            Assert.Null(ATRLiteManager.Global.AuthorizePayment(new[] { Item(3.75m) }));
             Assert.Equal(2, CCBatchTrans.GetList("", "").Count);
         }
 
@@ -121,12 +132,13 @@ namespace CCHandling.Tests
         [Fact]
         public void DeclinedCardIsReplacedByTheNextSwipe()
         {
-            var authorizer = Initialize(Status.Declined, Status.Approved);
+            var authorizer = Initialize(Status.Declined, Status.Approved, Status.Declined);
             var a = Swipe(Visa);
+            var next = Mastercard;
             CCScanHandler.Global.UserInteractionRequest = (text, caption, buttons, modal) =>
             {
                 if (caption == "Card Declined")
-                    File.AppendAllText(Reader, Mastercard + "\n");
+                    File.AppendAllText(Reader, next + "\n");
                 return DialogResult.OK;
             };
 
@@ -138,6 +150,20 @@ namespace CCHandling.Tests
             Assert.Equal(Status.Approved, result.Status);
             Assert.Equal(b.CCUserNo, AtrLiteTrans.Get(result.Transactions[0].Id).CCUserNo);
             Assert.Equal(b.CCUserNo, CCBatchTrans.GetFirst("", "").CCUserNo);
+
+            // A new card that the tokenizer gives no token for ends the payment.
+            next = "%B378282246310005^ROE/ANN^2901101?";
+            CCScanHandler.Global.Tokenizer = new NoToken();
+            Assert.Null(ATRLiteManager.Global.AuthorizePayment(new[] { Item(2.50m) }));
+            Assert.Single(CCBatchTrans.GetList("", ""));
+        }
+
+        private class NoToken : ITokenizer
+        {
+            public string GetToken(CardInfo card)
+            {
+                return null;
+            }
         }
 
         private static CCBatchTrans Entry(int transId, int userNo)
