@@ -163,9 +163,8 @@ namespace CCHandling
                 double value;
                 if (!string.IsNullOrEmpty(Settings.Default.MaxCCBatchSpend) && double.TryParse(Settings.Default.MaxCCBatchSpend, out value))
                 {
-                    var maxValue = value;
                     var batchSpend = CCBatchTrans.GetList("CCUserNo = {0}", "", cc.CCUserNo).Select(c => c.TotalPrice ?? 0.0M).Sum();
-                    if (maxValue < (double) (batchSpend + (batchTrans.TotalPrice ?? 0.0M)))
+                    if (value < (double) (batchSpend + (batchTrans.TotalPrice ?? 0.0M)))
                         authArgs.Status = CCAuthArgs.ApprovalStatus.Declined;
                 }
             }
