@@ -61,7 +61,7 @@ namespace CCHandling
                         {
                             // Drops every byte before the first 0x60 marker; if no marker arrives,
                             // frame is empty and the indexing below throws, which reopens the reader.
-                            byte[] frame = inputBuffer.SkipWhile(b => b != (byte)0x60).ToArray();
+                            byte[] frame = inputBuffer.SkipWhile(b => b != 0x60).ToArray();
 
                             // Bytes 1 and 2 are swapped before conversion, so on a little-endian
                             // host frame[1] is the high byte: 0x00,0x2A gives a length of 42.
@@ -94,8 +94,6 @@ namespace CCHandling
 
                                 // Whatever follows the three tracks is kept as card data.
                                 byte[] cardData = data.Skip(start).ToArray();
-                                string cs1 = BitConverter.ToString(cardData, 0);
-                                string cs2 = Encoding.ASCII.GetString(cardData);
 
                                 // Track 1 is %B<card number>^<SURNAME/FIRST>^<YYMM>...?
                                 string[] fields = Track1.TrimStart('%', 'B').Split('^');
